@@ -44,10 +44,7 @@ class Program
                p.SendTcp(message);
                return Results.Ok();
         }).WithName("sendMessage").WithOpenApi();
-        Host.CreateDefaultBuilder(args).ConfigureWebHostDefaults(webBuilder =>
-        {
-            webBuilder.UseUrls("http://*:80");
-        });
+        app.Urls.Add("http://*:80");
         app.Run();
     }
 }

@@ -2,6 +2,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 
 namespace Alpha4;
 
@@ -17,6 +18,7 @@ public class TcpudpChat
     private static HashSet<IPEndPoint> _ipEndPoints = new HashSet<IPEndPoint>();
     
     public static string PeerId { get; set; } = "garrivan-peer1";
+    public static string BroadcastAddress { get; set; } = Environment.GetEnvironmentVariable("BROADCAST_ADDRESS") ?? "172.31.255.255";
 
     
     private static byte[] discoveryResponse;
@@ -52,13 +54,14 @@ public class TcpudpChat
         try
         {
             udpBroadcast.EnableBroadcast = true;
-            udpBroadcast.Send(discoveryBroadcast, discoveryBroadcast.Length, new IPEndPoint(IPAddress.Parse("172.31.255.255"), 9876));
+            udpBroadcast.Send(discoveryBroadcast, discoveryBroadcast.Length, new IPEndPoint(IPAddress.Parse(BroadcastAddress), 9876));
 
             Thread t = new(() =>
             {
                 StartServer();
              
             });
+            t.Start();
 
             var stopwatch = new System.Diagnostics.Stopwatch();
             stopwatch.Start();
@@ -82,7 +85,7 @@ public class TcpudpChat
                         cts.CancelAfter(TimeSpan.FromSeconds(5));
                         Console.WriteLine( $"--- Sending data to broadcast ---");
                         Console.WriteLine($"{discoveryBroadcast} Line 68");
-                        udpBroadcast.Send(discoveryBroadcast, discoveryBroadcast.Length, new IPEndPoint(IPAddress.Parse("172.31.255.255"), 9876));
+                        udpBroadcast.Send(discoveryBroadcast, discoveryBroadcast.Length, new IPEndPoint(IPAddress.Parse(BroadcastAddress), 9876));
                         var threadCount = 10;
                         Thread[] threads = new Thread[threadCount];
                         for (int i = 0; i < threadCount; i++)
@@ -111,7 +114,7 @@ public class TcpudpChat
 
     private async Task waitForBroadcastResponses()
     {
-        var remoteEndpoint = new IPEndPoint(IPAddress.Parse("172.31.255.255"), 9876);
+        var remoteEndpoint = new IPEndPoint(IPAddress.Parse(BroadcastAddress), 9876);
         var data = udpBroadcast.Receive(ref remoteEndpoint);
         Console.WriteLine(
             $"Received on Status from {remoteEndpoint} : {Encoding.ASCII.GetString(data, 0, data.Length)} Line 74");
@@ -149,6 +152,12 @@ public class TcpudpChat
                 Console.WriteLine("**********TCP data sent status ok**********");
                 
                 stream.WriteAsync(resp, 0, resp.Length);
+
+                var command = JObject.Parse(data);
+                if ((string?)command["command"] == "new_message")
+                {
+                    LocalMessages.Value.Messages[(string)command["message_id"]!] = command.ToObject<Messages.Message>()!;
+                }
             }
             catch (Exception e)
             {
@@ -198,18 +207,14 @@ public class TcpudpChat
         var date = DateTimeOffset.UtcNow;
         var unix = date.ToUnixTimeMilliseconds();
 
-        var response = Encoding.ASCII.GetBytes("{\"command\":\"new_message\",\"message_id\":\"" + unix + "\",\"message\":" + JsonConvert.ToString(message) + "}");
+        var response = Encoding.ASCII.GetBytes("{\"command\":\"new_message\",\"message_id\":\"" + unix + "\",\"message\":" + JsonConvert.ToString(message) + ",\"peer_id\":\"" + PeerId + "\"}");
         Console.WriteLine("**********TCP data message privin zprava garrivan**********");
         foreach (var element in _ipEndPoints)
         {
             var sendClient = new TcpClient();
-            sendClient.Connect(element);
+            sendClient.Connect(element.Address, 9876);
             using (var stream = sendClient.GetStream())
             {
-                var buffer = new byte[1024];
-                var bytes = await stream.ReadAsync(buffer, 0, buffer.Length);
-                var data = Encoding.ASCII.GetString(buffer, 0, bytes);
-                Console.WriteLine("Received: " + data);
                 try
                 {
                     await stream.WriteAsync(response, 0, response.Length);
@@ -219,6 +224,10 @@ public class TcpudpChat
                     Console.WriteLine(e);
                     throw;
                 }
+                var buffer = new byte[1024];
+                var bytes = await stream.ReadAsync(buffer, 0, buffer.Length);
+                var data = Encoding.ASCII.GetString(buffer, 0, bytes);
+                Console.WriteLine("Received: " + data);
             }
         }
     }
