@@ -28,7 +28,13 @@ public static class LocalMessages
             var messages =  JsonConvert.DeserializeObject<RootObject>(json);
             Console.WriteLine("Status: "+ messages.Status);
             Console.WriteLine($"Number of messages: {messages.Messages.Count}");
-            _messages = messages;
+            lock (_lock)
+            {
+                foreach (var message in messages.Messages)
+                {
+                    _messages.Messages[message.Key] = message.Value;
+                }
+            }
             
             return messages;
         }

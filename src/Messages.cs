@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using Newtonsoft.Json;
 
 namespace Alpha4;
@@ -10,7 +11,7 @@ public class Messages
         public string Status { get; set; } = "ok";
 
         [JsonProperty("messages")]
-        public Dictionary<string, Message> Messages { get; set; } = new ();
+        public ConcurrentDictionary<string, Message> Messages { get; set; } = new ();
     }
 
     public class Message

@@ -54,6 +54,7 @@ public class TcpudpChat
         try
         {
             udpBroadcast.EnableBroadcast = true;
+            udpBroadcast.Client.ReceiveTimeout = 5000;
             udpBroadcast.Send(discoveryBroadcast, discoveryBroadcast.Length, new IPEndPoint(IPAddress.Parse(BroadcastAddress), 9876));
 
             Thread t = new(() =>
@@ -73,7 +74,10 @@ public class TcpudpChat
                 {  
                     Console.WriteLine("Waiting for broadcast");
                     var data = udpListener.Receive(ref remoteIpEndPoint);
-                    _ipEndPoints.Add(remoteIpEndPoint);
+                    lock (_ipEndPoints)
+                    {
+                        _ipEndPoints.Add(remoteIpEndPoint);
+                    }
                     Console.WriteLine($"Received broadcast from {remoteIpEndPoint} :");
                     Console.WriteLine($" {Encoding.ASCII.GetString(data, 0, data.Length)}");
                     Console.WriteLine("send response");
@@ -139,21 +143,19 @@ public class TcpudpChat
     {
         using (var stream = client.GetStream())
         {
-            var buffer = new byte[1024];
-            var bytes = await stream.ReadAsync(buffer, 0, buffer.Length);
+            var command = await JObject.LoadAsync(new JsonTextReader(new StreamReader(stream, Encoding.UTF8)));
             Console.WriteLine("Waiting for TCP data... Line 113 ");
-            var data = Encoding.ASCII.GetString(buffer, 0, bytes);
+            var data = command.ToString(Formatting.None);
             Console.WriteLine("Received Tcp: Line 116 " + data);
             try
             {
                 
-                var resp = Encoding.ASCII.GetBytes(LocalMessages.Serialize());
+                var resp = Encoding.UTF8.GetBytes(LocalMessages.Serialize());
 
                 Console.WriteLine("**********TCP data sent status ok**********");
                 
-                stream.WriteAsync(resp, 0, resp.Length);
+                await stream.WriteAsync(resp, 0, resp.Length);
 
-                var command = JObject.Parse(data);
                 if ((string?)command["command"] == "new_message")
                 {
                     LocalMessages.Value.Messages[(string)command["message_id"]!] = command.ToObject<Messages.Message>()!;
@@ -182,9 +184,7 @@ public class TcpudpChat
                 Console.WriteLine("#############TCP Hello Sent###########");
                 await stream.WriteAsync(serial, 0, serial.Length);
 
-                var buffer = new byte[1024];
-                var bytes = await stream.ReadAsync(buffer, 0, buffer.Length);
-                var data = Encoding.ASCII.GetString(buffer, 0, bytes);
+                var data = await new StreamReader(stream, Encoding.UTF8).ReadToEndAsync();
                 Console.WriteLine(data);
                 LocalMessages.Parse(data, 0);
 
@@ -207,12 +207,25 @@ public class TcpudpChat
         var date = DateTimeOffset.UtcNow;
         var unix = date.ToUnixTimeMilliseconds();
 
-        var response = Encoding.ASCII.GetBytes("{\"command\":\"new_message\",\"message_id\":\"" + unix + "\",\"message\":" + JsonConvert.ToString(message) + ",\"peer_id\":\"" + PeerId + "\"}");
+        var response = Encoding.UTF8.GetBytes("{\"command\":\"new_message\",\"message_id\":\"" + unix + "\",\"message\":" + JsonConvert.ToString(message) + ",\"peer_id\":\"" + PeerId + "\"}");
         Console.WriteLine("**********TCP data message privin zprava garrivan**********");
-        foreach (var element in _ipEndPoints)
+        IPEndPoint[] endPoints;
+        lock (_ipEndPoints)
         {
-            var sendClient = new TcpClient();
-            sendClient.Connect(element.Address, 9876);
+            endPoints = _ipEndPoints.ToArray();
+        }
+        foreach (var element in endPoints)
+        {
+            using var sendClient = new TcpClient();
+            try
+            {
+                sendClient.Connect(element.Address, 9876);
+            }
+            catch (Exception e)
+            {
+                Console.WriteLine(e);
+                continue;
+            }
             using (var stream = sendClient.GetStream())
             {
                 try
@@ -224,9 +237,7 @@ public class TcpudpChat
                     Console.WriteLine(e);
                     throw;
                 }
-                var buffer = new byte[1024];
-                var bytes = await stream.ReadAsync(buffer, 0, buffer.Length);
-                var data = Encoding.ASCII.GetString(buffer, 0, bytes);
+                var data = await new StreamReader(stream, Encoding.UTF8).ReadToEndAsync();
                 Console.WriteLine("Received: " + data);
             }
         }

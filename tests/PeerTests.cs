@@ -106,17 +106,29 @@ public class PeerTests : IClassFixture<PeerFixture>
     {
         Assert.Equal(HttpStatusCode.BadRequest, (await _peer.Http.PostAsync("/sendMessage", null)).StatusCode);
 
-        Assert.True((await _peer.Http.PostAsync("/sendMessage?message=Ahoj", null)).IsSuccessStatusCode);
-        PeerFixture.Until(() => _peer.Message("Ahoj") != null);
-        Assert.Equal("garrivan-peer1", (string?)_peer.Message("Ahoj")!["peer_id"]);
+        Assert.True((await _peer.Http.PostAsync("/sendMessage?message=%C4%8Cau", null)).IsSuccessStatusCode);
+        PeerFixture.Until(() => _peer.Message("Čau") != null);
+        Assert.Equal("garrivan-peer1", (string?)_peer.Message("Čau")!["peer_id"]);
     }
 
     [Fact]
     public void SyncRoundTakesHistoryAndGreets()
     {
+        // A message and a history longer than one 1024-byte read.
+        var longer = new string('a', 1100);
+        _peer.Http.PostAsync("/sendMessage?message=" + longer, null).Result.EnsureSuccessStatusCode();
+        PeerFixture.Until(() => _peer.Message(longer) != null);
+
         // A round starts when a datagram arrives more than 5 s after the last one.
-        PeerFixture.Until(() => PeerFixture.HelloUdp() != null && _peer.Message("Hello garrivan") != null);
+        var mark = _peer.Log.Count;
+        PeerFixture.Until(() => PeerFixture.HelloUdp() != null && _peer.Log.Skip(mark).Contains("Status: ok") && _peer.Message("Hello garrivan") != null);
         Assert.Equal("garrivan-peer1", (string?)_peer.Message("Hello garrivan")!["peer_id"]);
+
+        // The round's threads that wait for answers give up after 5 s.
+        var threads = _peer.Peer.Threads.Count;
+        Thread.Sleep(6000);
+        _peer.Peer.Refresh();
+        Assert.True(_peer.Peer.Threads.Count <= threads - 5, $"{threads} -> {_peer.Peer.Threads.Count}");
     }
 
     [Fact]
@@ -129,13 +141,12 @@ public class PeerTests : IClassFixture<PeerFixture>
 public class LocalMessagesTests
 {
     [Fact]
-    public void ParseMendsCutHistoryAndKeepsHistoryOnBrokenOne()
+    public void ParseMendsCutHistoryKeepsOwnMessagesAndIgnoresBrokenOne()
     {
-        var mended = LocalMessages.Parse("{\"status\":\"ok\",\"messages\":{\"1\":{\"message\":\"hi\",\"peer_id\":\"p\"");
-        Assert.Equal("hi", mended!.Messages["1"].message);
-        Assert.Same(mended, LocalMessages.Value);
-
+        LocalMessages.Value.Messages["0"] = new Messages.Message { message = "own", peer_id = "me" };
+        Assert.NotNull(LocalMessages.Parse("{\"status\":\"ok\",\"messages\":{\"1\":{\"message\":\"hi\",\"peer_id\":\"p\""));
         Assert.Null(LocalMessages.Parse("{\"status\":\"ok\",\"messages\":{\"1\":{\"message\":\"cut"));
-        Assert.Same(mended, LocalMessages.Value);
+        Assert.Equal("hi", LocalMessages.Value.Messages["1"].message);
+        Assert.Equal("own", LocalMessages.Value.Messages["0"].message);
     }
 }
