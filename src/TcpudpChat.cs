@@ -207,7 +207,7 @@ public class TcpudpChat
         var date = DateTimeOffset.UtcNow;
         var unix = date.ToUnixTimeMilliseconds();
 
-        var response = Encoding.UTF8.GetBytes("{\"command\":\"new_message\",\"message_id\":\"" + unix + "\",\"message\":" + JsonConvert.ToString(message) + ",\"peer_id\":\"" + PeerId + "\"}");
+        var newMessage = Encoding.UTF8.GetBytes("{\"command\":\"new_message\",\"message_id\":\"" + unix + "\",\"message\":" + JsonConvert.ToString(message) + ",\"peer_id\":\"" + PeerId + "\"}");
         Console.WriteLine("**********TCP data message privin zprava garrivan**********");
         IPEndPoint[] endPoints;
         lock (_ipEndPoints)
@@ -230,7 +230,7 @@ public class TcpudpChat
             {
                 try
                 {
-                    await stream.WriteAsync(response, 0, response.Length);
+                    await stream.WriteAsync(newMessage, 0, newMessage.Length);
                 }
                 catch (Exception e)
                 {
