@@ -51,11 +51,9 @@ public static class LocalMessages
     }
     public static string? Serialize()
     {
-        string json = "";
         try
         {
-            json =  JsonConvert.SerializeObject(_messages);
-            return json;
+            return JsonConvert.SerializeObject(_messages);
    
         }
         catch (Exception e)

@@ -66,7 +66,6 @@ public class TcpudpChat
 
             var stopwatch = new System.Diagnostics.Stopwatch();
             stopwatch.Start();
-            var localEndpoint = new List<string>();
 
             while (true)
             {
@@ -85,8 +84,6 @@ public class TcpudpChat
                     Console.WriteLine($"Found: {_ipEndPoints.Count()} Endpoints");
                     if (stopwatch.ElapsedMilliseconds > 5000)
                     {
-                        var cts = new CancellationTokenSource();
-                        cts.CancelAfter(TimeSpan.FromSeconds(5));
                         Console.WriteLine( $"--- Sending data to broadcast ---");
                         Console.WriteLine($"{discoveryBroadcast} Line 68");
                         udpBroadcast.Send(discoveryBroadcast, discoveryBroadcast.Length, new IPEndPoint(IPAddress.Parse(BroadcastAddress), 9876));
