@@ -112,11 +112,11 @@ public class PeerTests : IClassFixture<PeerFixture>
     }
 
     [Fact]
-    public void SyncRoundTakesHistoryAndGreets()
+    public async Task SyncRoundTakesHistoryAndGreets()
     {
         // A message and a history longer than one 1024-byte read.
         var longer = new string('a', 1100);
-        _peer.Http.PostAsync("/sendMessage?message=" + longer, null).Result.EnsureSuccessStatusCode();
+        (await _peer.Http.PostAsync("/sendMessage?message=" + longer, null)).EnsureSuccessStatusCode();
         PeerFixture.Until(() => _peer.Message(longer) != null);
 
         // A round starts when a datagram arrives more than 5 s after the last one.
@@ -126,7 +126,7 @@ public class PeerTests : IClassFixture<PeerFixture>
 
         // The round's threads that wait for answers give up after 5 s.
         var threads = _peer.Peer.Threads.Count;
-        Thread.Sleep(6000);
+        await Task.Delay(6000);
         _peer.Peer.Refresh();
         Assert.True(_peer.Peer.Threads.Count <= threads - 5, $"{threads} -> {_peer.Peer.Threads.Count}");
     }
